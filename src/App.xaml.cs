@@ -41,10 +41,8 @@ public partial class App : Application
         // to the default logger and are not written to the log files.
         ParseCommandLineArguments(e.Args);
 
-        // appsettings.json is read from the current working directory rather than the executable
-        // folder; a launch from another directory fails here with a fatal startup error.
         Configuration = new ConfigurationBuilder()
-            .SetBasePath(Directory.GetCurrentDirectory())
+            .SetBasePath(AppContext.BaseDirectory)
             .AddJsonFile("appsettings.json", optional: false, reloadOnChange: true)
             .Build();
 

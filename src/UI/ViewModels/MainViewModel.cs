@@ -511,6 +511,7 @@ public class MainViewModel : ViewModelBase
             {
                 _logger.LogWarning("Jeu non détecté sur le système");
                 CurrentState = InstallationState.Error;
+                IsInitializationComplete = true;
                 return;
             }
 

@@ -102,9 +102,22 @@ public class EpicDetector : IGameDetector
                     using var doc = JsonDocument.Parse(stream);
                     var root = doc.RootElement;
 
-                    // This returns the first manifest with any catalog id, without checking
-                    // IsKnownGameName, so it can yield a link for a different game installed
-                    // through Epic.
+                    string? displayName = root.TryGetProperty("DisplayName", out var displayNameProperty)
+                        && displayNameProperty.ValueKind == JsonValueKind.String
+                            ? displayNameProperty.GetString()
+                            : null;
+
+                    string? knownAppName = root.TryGetProperty("AppName", out var knownAppNameProperty)
+                        && knownAppNameProperty.ValueKind == JsonValueKind.String
+                            ? knownAppNameProperty.GetString()
+                            : null;
+
+                    // Only a manifest of the game itself gives the link, as in GetEpicAppName.
+                    if (!IsKnownGameName(displayName) && !IsKnownGameName(knownAppName))
+                    {
+                        continue;
+                    }
+
                     if (root.TryGetProperty("CatalogItemId", out var catalogItemIdProperty)
                         && catalogItemIdProperty.ValueKind == JsonValueKind.String)
                     {

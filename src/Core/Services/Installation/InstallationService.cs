@@ -918,7 +918,7 @@ namespace Welvedex.Core.Services.Installation
                 // may differ. Failures writing it are ignored.
                 var json = JsonSerializer.Serialize(new {
                     version = chapter.Version ?? string.Empty,
-                    options = chapter.InstalledOptions ?? new List<string>()
+                    installedOptions = chapter.InstalledOptions ?? new List<string>()
                 });
                 File.WriteAllText(marker, json);
             }

@@ -1,0 +1,11 @@
+using System.Windows;
+
+namespace Welvedex.UI.Views;
+
+public partial class ChapterOptionsDialog : Window
+{
+    public ChapterOptionsDialog()
+    {
+        InitializeComponent();
+    }
+}
