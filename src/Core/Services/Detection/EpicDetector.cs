@@ -102,18 +102,8 @@ public class EpicDetector : IGameDetector
                     using var doc = JsonDocument.Parse(stream);
                     var root = doc.RootElement;
 
-                    string? displayName = root.TryGetProperty("DisplayName", out var displayNameProperty)
-                        && displayNameProperty.ValueKind == JsonValueKind.String
-                            ? displayNameProperty.GetString()
-                            : null;
-
-                    string? knownAppName = root.TryGetProperty("AppName", out var knownAppNameProperty)
-                        && knownAppNameProperty.ValueKind == JsonValueKind.String
-                            ? knownAppNameProperty.GetString()
-                            : null;
-
                     // Only a manifest of the game itself gives the link, as in GetEpicAppName.
-                    if (!IsKnownGameName(displayName) && !IsKnownGameName(knownAppName))
+                    if (!IsKnownGameName(GetString(root, "DisplayName")) && !IsKnownGameName(GetString(root, "AppName")))
                     {
                         continue;
                     }
@@ -278,6 +268,13 @@ public class EpicDetector : IGameDetector
         }
 
         return null;
+    }
+
+    private static string? GetString(JsonElement root, string propertyName)
+    {
+        return root.TryGetProperty(propertyName, out var property) && property.ValueKind == JsonValueKind.String
+            ? property.GetString()
+            : null;
     }
 
     /// <summary>
