@@ -66,7 +66,8 @@ public class UpdateService : IUpdateService
 
         LauncherUpdateInfo? updateInfo = null;
         if (Version.TryParse(manifest.Version, out var remoteVersion) &&
-            (!Version.TryParse(_launcherOptions.Version, out var currentVersion) || remoteVersion > currentVersion))
+            Version.TryParse(_launcherOptions.Version, out var currentVersion) &&
+            remoteVersion > currentVersion)
         {
             updateInfo = new LauncherUpdateInfo
             {

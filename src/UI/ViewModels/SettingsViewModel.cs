@@ -59,7 +59,7 @@ public class SettingsViewModel : ViewModelBase
     public int MasterVolume
     {
         get => _masterVolume;
-        set => SetProperty(ref _masterVolume, Math.Clamp(value, 0, 100));
+        set => SetProperty(ref _masterVolume, value);
     }
 
     public UpdateChannel UpdateChannel
