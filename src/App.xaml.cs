@@ -41,15 +41,15 @@ public partial class App : Application
         // to the default logger and are not written to the log files.
         ParseCommandLineArguments(e.Args);
 
-        Configuration = new ConfigurationBuilder()
-            .SetBasePath(AppContext.BaseDirectory)
-            .AddJsonFile("appsettings.json", optional: false, reloadOnChange: true)
-            .Build();
-
-        Log.Logger = LoggerSetup.CreateLogger(Configuration["Paths:LogsDirectory"] ?? "Logs");
-
         try
         {
+            Configuration = new ConfigurationBuilder()
+                .SetBasePath(AppContext.BaseDirectory)
+                .AddJsonFile("appsettings.json", optional: false, reloadOnChange: true)
+                .Build();
+
+            Log.Logger = LoggerSetup.CreateLogger(Configuration["Paths:LogsDirectory"] ?? "Logs");
+
             Log.Information("=== Démarrage du Launcher ===");
             Log.Information("Version: {Version}", Configuration["Launcher:Version"]);
             Log.Information("TFM: .NET 10.0-windows | WPF");

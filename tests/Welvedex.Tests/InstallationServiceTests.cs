@@ -67,17 +67,20 @@ public class InstallationServiceTests
     private async Task InstallVersionOneAsync()
     {
         Directory.CreateDirectory(Installed("Movies"));
+        Directory.CreateDirectory(Installed("Paks"));
         File.WriteAllText(Installed("Movies", "Intro.mp4"), "film original");
-        Assert.True(await _service.InstallChapterAsync(_chapter, Manifest("1.0.0", "pak v1"), _gamePath, InstallRelativePath, StagePackage("pak v1"), null));
+        File.WriteAllText(Installed("Paks", "ch1_fr.pak"), "pak original");
+        Assert.True(await _service.InstallChapterAsync(_chapter, Manifest("1.0.0", "pak v1"), _gamePath, InstallRelativePath, StagePackage("pak v1", "", "voices"), null));
     }
 
     [Fact]
-    public async Task InstallCopiesTheBaseFilesKeepsReplacedGameFilesAndWritesTheMarker()
+    public async Task InstallCopiesTheBaseAndRequiredOptionFilesKeepsReplacedGameFilesAndWritesTheMarker()
     {
         await InstallVersionOneAsync();
 
         Assert.Equal("pak v1", File.ReadAllText(Installed("Paks", "ch1_fr.pak")));
         Assert.Equal("film fr", File.ReadAllText(Installed("Movies", "Intro.mp4")));
+        Assert.Equal("voix", File.ReadAllText(Installed("Audio", "voices.bank")));
         Assert.Equal("film original", File.ReadAllText(Installed("Movies", "Intro.mp4.BeforeTradFR")));
 
         using var marker = JsonDocument.Parse(File.ReadAllText(Installed(".welvedex.installed")));
@@ -91,6 +94,12 @@ public class InstallationServiceTests
         await InstallVersionOneAsync();
         _chapter.Version = "2.0.0";
 
+        Assert.False(await _service.UpdateChapterAsync(_chapter, Manifest("2.0.0", "pak v2"), _gamePath, InstallRelativePath,
+            StagePackage("pak v2", "", "voices"), null, new CancellationToken(canceled: true)));
+        Assert.True(_chapter.IsInstalled);
+        Assert.Equal("pak v1", File.ReadAllText(Installed("Paks", "ch1_fr.pak")));
+        Assert.True(File.Exists(Installed(".welvedex.installed")));
+
         var updated = await _service.UpdateChapterAsync(_chapter, Manifest("2.0.0", "pak v2"), _gamePath, InstallRelativePath,
             StagePackage("pak v2", "", "voices", "subtitles"), null);
 
@@ -102,13 +111,14 @@ public class InstallationServiceTests
     }
 
     [Fact]
-    public async Task UninstallRemovesTheFilesRestoresTheMovieAndTheMarker()
+    public async Task UninstallRemovesTheFilesAndTheMarkerAndRestoresTheReplacedGameFiles()
     {
         await InstallVersionOneAsync();
 
         Assert.True(await _service.UninstallChapterAsync(_chapter, Manifest("1.0.0", "pak v1"), _gamePath, InstallRelativePath));
 
-        Assert.False(File.Exists(Installed("Paks", "ch1_fr.pak")));
+        Assert.False(File.Exists(Installed("Audio", "voices.bank")));
+        Assert.Equal("pak original", File.ReadAllText(Installed("Paks", "ch1_fr.pak")));
         Assert.Equal("film original", File.ReadAllText(Installed("Movies", "Intro.mp4")));
         Assert.False(File.Exists(Installed("Movies", "Intro.mp4.BeforeTradFR")));
         Assert.False(File.Exists(Installed(".welvedex.installed")));
@@ -131,6 +141,14 @@ public class InstallationServiceTests
 
         File.WriteAllText(Installed("Paks", "ch1_fr.pak"), "pak abîmé");
         Assert.False(await _service.RepairChapterAsync(_chapter, manifest, _gamePath, InstallRelativePath, FolderHandler.NewTempFolder(), null));
+
+        // An installed option's file at a base file's path is repaired from the option's folder.
+        manifest.Options[0].Files.Add(FileOf("Paks/ch1_fr.pak", "pak voix"));
+        var package = StagePackage("pak v1", "", "voices");
+        Directory.CreateDirectory(Path.Combine(package, "voices", "Paks"));
+        File.WriteAllText(Path.Combine(package, "voices", "Paks", "ch1_fr.pak"), "pak voix");
+        Assert.True(await _service.RepairChapterAsync(_chapter, manifest, _gamePath, InstallRelativePath, package, null));
+        Assert.Equal("pak voix", File.ReadAllText(Installed("Paks", "ch1_fr.pak")));
     }
 
     [Fact]

@@ -70,7 +70,9 @@ public class HttpClientService : IHttpClientService
                 _logger.LogInformation("Téléchargement réussi : {Url}", url);
                 return; // Succès
             }
-            catch (OperationCanceledException)
+            // A client timeout is an OperationCanceledException too, but without the caller's
+            // token cancelled; it is retried like any other failure.
+            catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
             {
                 _logger.LogWarning("Téléchargement annulé : {Url}", url);
                 throw;

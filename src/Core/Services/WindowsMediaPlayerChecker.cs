@@ -71,11 +71,9 @@ public class WindowsMediaPlayerChecker
                 ? Registry.LocalMachine.OpenSubKey(keyPath)
                 : Registry.CurrentUser.OpenSubKey(keyPath);
             
-            // A missing key counts as found when a search term was given, so a missing HKLM
-            // uninstall key reports the player as installed. Without a search term, a missing key
-            // means not found.
+            // A missing key means not found, so the next detection method still runs.
             if (key == null)
-                return !string.IsNullOrEmpty(searchTerm); // Si on cherchait spécifiquement, c'est OK
+                return false;
 
             // With no search term, the key merely existing is enough.
             if (string.IsNullOrEmpty(searchTerm))

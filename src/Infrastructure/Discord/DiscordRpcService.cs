@@ -32,7 +32,7 @@ public class DiscordRpcService : IDiscordRpcService
     /// <summary>
     /// Creates the client at most once; a later Enable after Disable only sets the flag again and
     /// reuses the existing client. If construction or initialization throws, the service stays
-    /// disabled.
+    /// disabled and the client is dropped, so the next Enable builds a new one.
     /// </summary>
     public void Enable(string clientId)
     {
@@ -58,6 +58,8 @@ public class DiscordRpcService : IDiscordRpcService
         {
             _logger.LogError(ex, "Error enabling Discord RPC");
             _isEnabled = false;
+            _client?.Dispose();
+            _client = null;
         }
     }
 

@@ -119,8 +119,7 @@ public class MainViewModel : ViewModelBase
         OpenYoutubeCommand = new RelayCommand(_ => OpenUrl("https://www.youtube.com/@ExampleChannel"));
         OpenSettingsCommand = new AsyncRelayCommand(async _ => await OpenSettingsAsync());
         SelectPlatformCommand = new RelayCommand<GamePlatform>(SelectPlatform, CanSelectPlatform);
-        // Launching requires Idle, so a failed launcher update, which leaves Error or Cancelled,
-        // blocks it.
+        // Launching requires Idle; a launcher update returns to Idle once it ends, failed or not.
         LaunchGameCommand = new AsyncRelayCommand(async _ => await LaunchGameAsync(), _ => IsPlatformSelected && CurrentState == InstallationState.Idle);
         CheckLauncherUpdateCommand = new AsyncRelayCommand(async _ => await CheckLauncherUpdateAsync());
         DownloadLauncherUpdateCommand = new AsyncRelayCommand(
@@ -624,39 +623,39 @@ public class MainViewModel : ViewModelBase
             return;
         }
 
-        var installRelativePath = GetInstallRelativePath(chapter);
-        if (string.IsNullOrWhiteSpace(installRelativePath))
-        {
-            _logger.LogError("Chemin d'installation manquant pour le chapitre {ChapterName} ({Platform})", chapter.Name, SelectedPlatform);
-            CurrentState = InstallationState.Error;
-            return;
-        }
-
-        var chapterInfo = BuildChapterInfo(chapter);
-        var detailManifest = await _downloadService.GetChapterDetailManifestAsync(chapterInfo);
-
-        if (detailManifest == null)
-        {
-            _logger.LogError("Impossible de récupérer le manifeste détaillé pour {ChapterName}", chapter.Name);
-            CurrentState = InstallationState.Error;
-            return;
-        }
-
-        ResetProgress();
-        CurrentState = InstallationState.Downloading;
-        
-        var progress = new Progress<double>(p =>
-        {
-            // Download progress arrives as a double and is rounded and bounded before display. For
-            // example, 99.6 shows as 100 and -3 shows as 0.
-            var clamped = Math.Clamp(Math.Round(p), 0, 100);
-            ReportProgress(clamped, "Téléchargement: " + chapter.Name, chapter.Name);
-        });
-
         string? tempDirectory = null;
 
         try
         {
+            var installRelativePath = GetInstallRelativePath(chapter);
+            if (string.IsNullOrWhiteSpace(installRelativePath))
+            {
+                _logger.LogError("Chemin d'installation manquant pour le chapitre {ChapterName} ({Platform})", chapter.Name, SelectedPlatform);
+                CurrentState = InstallationState.Error;
+                return;
+            }
+
+            var chapterInfo = BuildChapterInfo(chapter);
+            var detailManifest = await _downloadService.GetChapterDetailManifestAsync(chapterInfo);
+
+            if (detailManifest == null)
+            {
+                _logger.LogError("Impossible de récupérer le manifeste détaillé pour {ChapterName}", chapter.Name);
+                CurrentState = InstallationState.Error;
+                return;
+            }
+
+            ResetProgress();
+            CurrentState = InstallationState.Downloading;
+        
+            var progress = new Progress<double>(p =>
+            {
+                // Download progress arrives as a double and is rounded and bounded before display. For
+                // example, 99.6 shows as 100 and -3 shows as 0.
+                var clamped = Math.Clamp(Math.Round(p), 0, 100);
+                ReportProgress(clamped, "Téléchargement: " + chapter.Name, chapter.Name);
+            });
+
             _discordRpc.UpdateStatus($"Téléchargement: {chapter.Name}", "En cours...");
             
             tempDirectory = await _downloadService.DownloadChapterAsync(chapterInfo, detailManifest, "base", progress);
@@ -688,6 +687,21 @@ public class MainViewModel : ViewModelBase
                     CurrentState = InstallationState.Error;
                     return;
                 }
+            }
+
+            // The options that the install records are staged beside the base files, each in a
+            // folder named by its id, as for an update.
+            foreach (var option in detailManifest.Options.Where(o => o.Required || chapter.InstalledOptions.Contains(o.Id, StringComparer.OrdinalIgnoreCase)))
+            {
+                var optionManifest = new ChapterDetailManifest { Files = option.Files, TotalSize = option.Size };
+                var optionDownload = await _downloadService.DownloadChapterAsync(chapterInfo, optionManifest, option.Id, progress);
+                if (optionDownload == null)
+                {
+                    _logger.LogError("Échec du téléchargement de l'option {OptionId}", option.Id);
+                    CurrentState = InstallationState.Error;
+                    return;
+                }
+                Directory.Move(optionDownload, Path.Combine(tempDirectory, option.Id));
             }
 
             CurrentState = InstallationState.Installing;
@@ -756,52 +770,52 @@ public class MainViewModel : ViewModelBase
             return;
         }
 
-        var installRelativePath = GetInstallRelativePath(chapter);
-        if (string.IsNullOrWhiteSpace(installRelativePath))
-        {
-            _logger.LogError("Chemin d'installation manquant pour la mise à jour du chapitre {ChapterName} ({Platform})", chapter.Name, SelectedPlatform);
-            CurrentState = InstallationState.Error;
-            return;
-        }
-        var chapterInfo = BuildChapterInfo(chapter);
-        
-        var detailManifest = await _downloadService.GetChapterDetailManifestAsync(chapterInfo);
-        if (detailManifest == null)
-        {
-            _logger.LogError("Impossible de récupérer le manifeste détaillé pour la mise à jour de {Chapter}", chapter.Name);
-            CurrentState = InstallationState.Error;
-            return;
-        }
-
-        // The set compares without case, so an option listed both as required and as installed is
-        // downloaded only once. The lookup below uses ordinal equality, so an id that differs only
-        // in case finds no option and is skipped.
-        var optionIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        var required = detailManifest.Options.Where(o => o.Required);
-        foreach (var o in required)
-        {
-            optionIds.Add(o.Id);
-        }
-
-        if (chapter.InstalledOptions != null)
-        {
-            foreach (var opt in chapter.InstalledOptions)
-                optionIds.Add(opt);
-        }
-
-        ResetProgress();
-        CurrentState = InstallationState.Downloading;
-
-        var downloadProgress = new Progress<double>(p =>
-        {
-            var clamped = Math.Clamp(Math.Round(p), 0, 100);
-            ReportProgress(clamped, "Téléchargement: " + chapter.Name, chapter.Name);
-        });
-
         string? tempDirectory = null;
 
         try
         {
+            var installRelativePath = GetInstallRelativePath(chapter);
+            if (string.IsNullOrWhiteSpace(installRelativePath))
+            {
+                _logger.LogError("Chemin d'installation manquant pour la mise à jour du chapitre {ChapterName} ({Platform})", chapter.Name, SelectedPlatform);
+                CurrentState = InstallationState.Error;
+                return;
+            }
+            var chapterInfo = BuildChapterInfo(chapter);
+        
+            var detailManifest = await _downloadService.GetChapterDetailManifestAsync(chapterInfo);
+            if (detailManifest == null)
+            {
+                _logger.LogError("Impossible de récupérer le manifeste détaillé pour la mise à jour de {Chapter}", chapter.Name);
+                CurrentState = InstallationState.Error;
+                return;
+            }
+
+            // The set compares without case, so an option listed both as required and as installed is
+            // downloaded only once. The lookup below uses ordinal equality, so an id that differs only
+            // in case finds no option and is skipped.
+            var optionIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            var required = detailManifest.Options.Where(o => o.Required);
+            foreach (var o in required)
+            {
+                optionIds.Add(o.Id);
+            }
+
+            if (chapter.InstalledOptions != null)
+            {
+                foreach (var opt in chapter.InstalledOptions)
+                    optionIds.Add(opt);
+            }
+
+            ResetProgress();
+            CurrentState = InstallationState.Downloading;
+
+            var downloadProgress = new Progress<double>(p =>
+            {
+                var clamped = Math.Clamp(Math.Round(p), 0, 100);
+                ReportProgress(clamped, "Téléchargement: " + chapter.Name, chapter.Name);
+            });
+
             _discordRpc.UpdateStatus($"Mise à jour: {chapter.Name}", "Téléchargement des fichiers nécessaires...");
 
             // The update staging layout puts base files at the root of the temp folder and each
@@ -833,6 +847,14 @@ public class MainViewModel : ViewModelBase
                     Directory.Delete(baseFolder, true);
                 }
                 catch { }
+            }
+            else
+            {
+                // Nothing is applied without the base files; the installed chapter stays as it is.
+                _logger.LogError("Échec du téléchargement des fichiers de base pour la mise à jour de {ChapterName}", chapter.Name);
+                CurrentState = InstallationState.Error;
+                _discordRpc.UpdateStatus("Erreur de téléchargement", chapter.Name);
+                return;
             }
 
             foreach (var optId in optionIds)
@@ -1059,13 +1081,9 @@ public class MainViewModel : ViewModelBase
         }
         finally
         {
-            // Error and Cancelled are left in place, not reset to Idle. Commands that require
-            // Idle, such as launch and chapter actions, stay disabled until something resets the
-            // state.
-            if (CurrentState is not (InstallationState.Error or InstallationState.Cancelled))
-            {
-                CurrentState = InstallationState.Idle;
-            }
+            // Error and Cancelled return to Idle too, so that launch and chapter actions, which
+            // require Idle, are enabled again.
+            CurrentState = InstallationState.Idle;
         }
     }
 
@@ -1076,26 +1094,26 @@ public class MainViewModel : ViewModelBase
             return;
         }
 
-        var installRelativePath = GetInstallRelativePath(chapter);
-        if (string.IsNullOrWhiteSpace(installRelativePath))
-        {
-            _logger.LogError("Chemin d'installation manquant pour la désinstallation du chapitre {ChapterName} ({Platform})", chapter.Name, SelectedPlatform);
-            CurrentState = InstallationState.Error;
-            return;
-        }
-
-        var chapterInfo = BuildChapterInfo(chapter);
-        var detailManifest = await _downloadService.GetChapterDetailManifestAsync(chapterInfo);
-
-        if (detailManifest == null)
-        {
-            _logger.LogError("Impossible de récupérer le manifeste détaillé pour la désinstallation de {Chapter}", chapter.Name);
-            CurrentState = InstallationState.Error;
-            return;
-        }
-
         try
         {
+            var installRelativePath = GetInstallRelativePath(chapter);
+            if (string.IsNullOrWhiteSpace(installRelativePath))
+            {
+                _logger.LogError("Chemin d'installation manquant pour la désinstallation du chapitre {ChapterName} ({Platform})", chapter.Name, SelectedPlatform);
+                CurrentState = InstallationState.Error;
+                return;
+            }
+
+            var chapterInfo = BuildChapterInfo(chapter);
+            var detailManifest = await _downloadService.GetChapterDetailManifestAsync(chapterInfo);
+
+            if (detailManifest == null)
+            {
+                _logger.LogError("Impossible de récupérer le manifeste détaillé pour la désinstallation de {Chapter}", chapter.Name);
+                CurrentState = InstallationState.Error;
+                return;
+            }
+
             _discordRpc.UpdateStatus($"Désinstallation: {chapter.Name}", "En cours...");
 
             var success = await _installationService.UninstallChapterAsync(
@@ -1127,6 +1145,10 @@ public class MainViewModel : ViewModelBase
         {
             _logger.LogError(ex, "Erreur lors de la désinstallation");
         }
+        finally
+        {
+            CurrentState = InstallationState.Idle;
+        }
     }
 
     private async Task RepairChapterAsync(Chapter chapter)
@@ -1142,31 +1164,32 @@ public class MainViewModel : ViewModelBase
             return;
         }
 
-        var installRelativePath = GetInstallRelativePath(chapter);
-        if (string.IsNullOrWhiteSpace(installRelativePath))
-        {
-            _logger.LogError("Chemin d'installation manquant pour la réparation du chapitre {ChapterName} ({Platform})", chapter.Name, SelectedPlatform);
-            CurrentState = InstallationState.Error;
-            return;
-        }
-        
-        var chapterInfo = BuildChapterInfo(chapter);
-        var detailManifest = await _downloadService.GetChapterDetailManifestAsync(chapterInfo);
-        if (detailManifest == null)
-        {
-            _logger.LogError("Impossible de récupérer le manifeste détaillé pour la réparation de {Chapter}", chapter.Name);
-            CurrentState = InstallationState.Error;
-            return;
-        }
-
-        ResetProgress();
-        CurrentState = InstallationState.Repairing;
-
-        var progress = new Progress<OperationProgress>(ReportProgress);
         string? tempDirectory = null;
 
         try
         {
+            var installRelativePath = GetInstallRelativePath(chapter);
+            if (string.IsNullOrWhiteSpace(installRelativePath))
+            {
+                _logger.LogError("Chemin d'installation manquant pour la réparation du chapitre {ChapterName} ({Platform})", chapter.Name, SelectedPlatform);
+                CurrentState = InstallationState.Error;
+                return;
+            }
+        
+            var chapterInfo = BuildChapterInfo(chapter);
+            var detailManifest = await _downloadService.GetChapterDetailManifestAsync(chapterInfo);
+            if (detailManifest == null)
+            {
+                _logger.LogError("Impossible de récupérer le manifeste détaillé pour la réparation de {Chapter}", chapter.Name);
+                CurrentState = InstallationState.Error;
+                return;
+            }
+
+            ResetProgress();
+            CurrentState = InstallationState.Repairing;
+
+            var progress = new Progress<OperationProgress>(ReportProgress);
+
             _discordRpc.UpdateStatus($"Réparation: {chapter.Name}", "Analyse...");
 
             var verification = await _installationService.VerifyInstalledChapterAsync(chapter, detailManifest, GameInstallPath, installRelativePath);

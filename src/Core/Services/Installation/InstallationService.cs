@@ -111,8 +111,8 @@ namespace Welvedex.Core.Services.Installation
                         File.Delete(foundPath);
                         _logger.LogInformation("Fichier de base supprimé avant mise à jour: {File}", foundPath);
                         // Empty parent folders are removed upward after each delete; the walk
-                        // stops at the first non-empty folder.
-                        CleanupEmptyDirectories(Path.GetDirectoryName(foundPath));
+                        // stops at the first non-empty folder or at installRoot.
+                        CleanupEmptyDirectories(Path.GetDirectoryName(foundPath), installRoot);
                     }
                     catch (Exception ex)
                     {
@@ -170,6 +170,26 @@ namespace Welvedex.Core.Services.Installation
                 // Use manifest-driven copy
                 CopyFilesFromManifest(detailManifest, sourceDirectory, installRoot, progress, cancellationToken);
 
+                // Record installed options. If caller didn't set InstalledOptions, required options
+                // are installed by default.
+                try
+                {
+                    // Options chosen before installing are kept; only an empty or null list is
+                    // filled with the required options.
+                    if (chapter.InstalledOptions == null || chapter.InstalledOptions.Count == 0)
+                    {
+                        var required = detailManifest.Options.Where(o => o.Required).Select(o => o.Id).ToList();
+                        chapter.InstalledOptions = required;
+                    }
+                }
+                catch { }
+
+                // The recorded options' files come from sourceDirectory/<optionId>, as in an update.
+                var installedOptions = detailManifest.Options.Where(o => chapter.InstalledOptions.Contains(o.Id, StringComparer.OrdinalIgnoreCase)).ToList();
+                var optionsProcessed = 0;
+                foreach (var option in installedOptions)
+                    CopyOptionFiles(option, sourceDirectory, installRoot, progress, installedOptions.Sum(o => o.Files.Count), ref optionsProcessed, cancellationToken);
+
                 progress?.Report(new OperationProgress
                 {
                     StatusMessage = "Installation terminée avec succès",
@@ -179,20 +199,6 @@ namespace Welvedex.Core.Services.Installation
                 chapter.IsInstalled = true;
                 chapter.InstalledVersion = chapter.Version;
                 chapter.IsUpdateAvailable = false;
-
-                // Record installed options. If caller didn't set InstalledOptions, treat required options
-                // as installed by default to keep installed options consistent with base package.
-                try
-                {
-                    // Options chosen before installing are kept; only an empty or null list is
-                    // filled with the required options so the marker reflects the base package.
-                    if (chapter.InstalledOptions == null || chapter.InstalledOptions.Count == 0)
-                    {
-                        var required = detailManifest.Options.Where(o => o.Required).Select(o => o.Id).ToList();
-                        chapter.InstalledOptions = required;
-                    }
-                }
-                catch { }
 
                 // Write a local marker inside the installed directory for scanning later
                 WriteInstallMarker(installRoot, chapter);
@@ -312,6 +318,12 @@ namespace Welvedex.Core.Services.Installation
 
                 return true;
             }
+            catch (OperationCanceledException)
+            {
+                // A cancelled update stops here; the fallback below would uninstall the chapter.
+                _logger.LogWarning("Mise à jour du chapitre {ChapterId} annulée", chapter.Id);
+                return false;
+            }
             catch (Exception ex)
             {
                 _logger.LogWarning(ex, "Mise à jour partielle échouée pour {ChapterId}, tentative de réinstallation complète", chapter.Id);
@@ -354,8 +366,8 @@ namespace Welvedex.Core.Services.Installation
 
                 var installRoot = Path.Combine(gameInstallPath, installRelativePath);
 
-                // Remove base-pack files. Movies (paths with a `Movies` segment, or `.mp4` files)
-                // whose original was kept aside with the `.BeforeTradFR` suffix get restored.
+                // Remove base-pack files. A game file that the install kept aside with the
+                // `.BeforeTradFR` suffix gets restored.
                 foreach (var file in detailManifest.Files)
                 {
                     // Files resolved with the same stripping rule as removal of options, so
@@ -367,12 +379,7 @@ namespace Welvedex.Core.Services.Installation
                         continue;
                     }
 
-                    // A file counts as a movie if its path has a "Movies" folder segment or an
-                    // ".mp4" extension; only these get their kept original restored, other
-                    // ".BeforeTradFR" copies are left where they are.
-                    var isMovie = targetPath.Contains($"{Path.DirectorySeparatorChar}Movies{Path.DirectorySeparatorChar}", StringComparison.OrdinalIgnoreCase)
-                        || ".mp4".Equals(Path.GetExtension(targetPath), StringComparison.OrdinalIgnoreCase);
-                    var movieOriginal = targetPath + ".BeforeTradFR";
+                    var keptOriginal = targetPath + ".BeforeTradFR";
 
                     if (File.Exists(targetPath))
                     {
@@ -384,22 +391,22 @@ namespace Welvedex.Core.Services.Installation
                         _logger.LogDebug("Fichier déjà absent: {File}", targetPath);
                     }
 
-                    // Restore original movie if we renamed it for replacement
-                    if (isMovie && File.Exists(movieOriginal))
+                    // Restore the original file if we renamed it for replacement
+                    if (File.Exists(keptOriginal))
                     {
                         // Ensure target directory exists
                         var origDir = Path.GetDirectoryName(targetPath);
                         if (!string.IsNullOrEmpty(origDir)) Directory.CreateDirectory(origDir);
                         // overwrite is false, but the translated file was deleted just above, so
                         // the move has a free target unless the delete did nothing.
-                        File.Move(movieOriginal, targetPath, overwrite: false);
-                        _logger.LogInformation("Film original restauré: {File}", targetPath);
+                        File.Move(keptOriginal, targetPath, overwrite: false);
+                        _logger.LogInformation("Fichier original restauré: {File}", targetPath);
                     }
                     else
                     {
                         // Folders are cleaned up only when no original was restored, since a
-                        // restored movie keeps its folder in use.
-                        CleanupEmptyDirectories(Path.GetDirectoryName(targetPath));
+                        // restored file keeps its folder in use.
+                        CleanupEmptyDirectories(Path.GetDirectoryName(targetPath), installRoot);
                     }
 
                 }
@@ -508,6 +515,7 @@ namespace Welvedex.Core.Services.Installation
                     await CreateBackupAsync(gameInstallPath, chapter, cancellationToken);
 
                     // Step 1: uninstall current installation to guarantee a clean state and avoid leftover directories/files
+                    var previousVersion = chapter.InstalledVersion;
                     await UninstallChapterAsync(chapter, detailManifest, gameInstallPath, installRelativePath, cancellationToken);
 
                     // Step 2: copy base package files
@@ -526,7 +534,7 @@ namespace Welvedex.Core.Services.Installation
                     chapter.IsInstalled = true;
                     // Unlike install, this keeps the previous installed version when the manifest
                     // has none.
-                    chapter.InstalledVersion = detailManifest.Version ?? chapter.InstalledVersion;
+                    chapter.InstalledVersion = detailManifest.Version ?? previousVersion;
                     chapter.IsUpdateAvailable = false;
                     try { chapter.InstalledOptions = selected.ToList(); } catch { }
 
@@ -629,31 +637,28 @@ namespace Welvedex.Core.Services.Installation
                         continue;
                     }
 
-                    // Chercher source dans base
                     string? sourcePath = null;
-                    // The package root is searched first, then each selected option folder in set
-                    // order; the first existing file wins.
-                    var baseCandidate = Path.Combine(sourceDirectory, missingPath);
-                    if (IsPathInsideDirectory(sourceDirectory, baseCandidate) && File.Exists(baseCandidate)) sourcePath = baseCandidate;
-                    else
+                    // Each selected option folder is searched first, in set order, as an option file
+                    // overrides the base file at the same path; then the package root.
+                    // chercher dans dossiers d'options
+                    foreach (var optId in optionIds)
                     {
-                        // chercher dans dossiers d'options
-                        foreach (var optId in optionIds)
-                        {
-                            var candidate = Path.Combine(sourceDirectory, optId, missingPath);
-                            if (IsPathInsideDirectory(sourceDirectory, candidate) && File.Exists(candidate)) { sourcePath = candidate; break; }
-                        }
+                        var candidate = Path.Combine(sourceDirectory, optId, missingPath);
+                        if (IsPathInsideDirectory(sourceDirectory, candidate) && File.Exists(candidate)) { sourcePath = candidate; break; }
                     }
+                    // Chercher source dans base
+                    var baseCandidate = Path.Combine(sourceDirectory, missingPath);
+                    if (sourcePath == null && IsPathInsideDirectory(sourceDirectory, baseCandidate) && File.Exists(baseCandidate)) sourcePath = baseCandidate;
 
                     // Prepare destination path
                     var dest = Path.Combine(installRoot, missingPath);
                     var destDir = Path.GetDirectoryName(dest);
                     if (!string.IsNullOrEmpty(destDir)) Directory.CreateDirectory(destDir);
 
-                    // Backup existing file for rollback if present
+                    // Backup existing file for rollback if present and a replacement exists
                     try
                     {
-                        if (File.Exists(dest))
+                        if (sourcePath != null && File.Exists(dest))
                         {
                             // The current file is kept aside as ".BeforeTradFR" only if no such
                             // copy exists, so an earlier original is not replaced by a corrupted
@@ -895,16 +900,16 @@ namespace Welvedex.Core.Services.Installation
                 .TrimStart(Path.DirectorySeparatorChar);
         }
 
-        private void CleanupEmptyDirectories(string? directory)
+        private void CleanupEmptyDirectories(string? directory, string installRoot)
         {
-            while (!string.IsNullOrWhiteSpace(directory) && Directory.Exists(directory))
+            while (!string.IsNullOrWhiteSpace(directory) && Directory.Exists(directory) && IsPathInsideDirectory(installRoot, directory))
             {
                 if (Directory.EnumerateFileSystemEntries(directory).Any())
                     break;
 
                 Directory.Delete(directory);
-                // The walk climbs parents with no bound at installRoot, stopping only at a folder
-                // that still holds entries or at the root.
+                // The walk climbs parents inside installRoot, stopping at a folder that still
+                // holds entries or at installRoot itself, which is kept.
                 directory = Path.GetDirectoryName(directory);
             }
         }
@@ -1041,7 +1046,7 @@ namespace Welvedex.Core.Services.Installation
                     _logger.LogInformation("Fichier d'option supprimé: {File}", filePath);
                 }
 
-                CleanupEmptyDirectories(Path.GetDirectoryName(filePath));
+                CleanupEmptyDirectories(Path.GetDirectoryName(filePath), installRoot);
             }
         }
 

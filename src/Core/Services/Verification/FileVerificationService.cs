@@ -53,7 +53,7 @@ public class FileVerificationService : IFileVerificationService
     {
         try
         {
-            // Any failure here, including a missing file or a cancellation, is logged and turned
+            // Any failure here but a cancellation, including a missing file, is logged and turned
             // into false rather than thrown, so callers cannot tell an error from a mismatch.
             var actualHash = await CalculateSha256Async(filePath, cancellationToken);
             // Case is ignored because the computed hash is lowercase hex while expected values may
@@ -68,7 +68,7 @@ public class FileVerificationService : IFileVerificationService
             
             return matches;
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             _logger.LogError(ex, "Erreur de vérification pour {File}", filePath);
             return false;
@@ -93,8 +93,7 @@ public class FileVerificationService : IFileVerificationService
 
         foreach (var (relativePath, expectedHash) in expectedHashes)
         {
-            // Cancellation is only rethrown between files; a cancel during a hash comes back as a
-            // false result for that file.
+            // Cancellation is rethrown, between files or during a hash.
             cancellationToken.ThrowIfCancellationRequested();
             
             var fullPath = Path.Combine(directoryPath, relativePath);
