@@ -10,7 +10,7 @@ namespace Welvedex.Tests;
 
 /// <summary>
 /// Packages are staged as DownloadService and MainViewModel stage them: base files at the root
-/// (install, repair, update), option folders named by id (update, options), base in "base"
+/// (install, repair, update), option folders named by id (install, update, options), base in "base"
 /// (options).
 /// </summary>
 public class InstallationServiceTests
