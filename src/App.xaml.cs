@@ -146,8 +146,8 @@ public partial class App : Application
     {
         services.AddSingleton(Configuration);
         services.Configure<LauncherOptions>(Configuration.GetSection("Launcher"));
-        services.Configure<PathsOptions>(Configuration.GetSection("Paths"));
-        services.Configure<DeveloperOptions>(Configuration.GetSection("Developer"));
+        services.Configure<PathsOptions>(Configuration.GetSection(PathsOptions.SectionName));
+        services.Configure<DeveloperOptions>(Configuration.GetSection(DeveloperOptions.SectionName));
         
         // A custom server replaces the whole "Server" section binding, so only DefaultUrl is set
         // and every other ServerOptions value keeps its type default.
@@ -160,7 +160,7 @@ public partial class App : Application
         }
         else
         {
-            services.Configure<ServerOptions>(Configuration.GetSection("Server"));
+            services.Configure<ServerOptions>(Configuration.GetSection(ServerOptions.SectionName));
         }
 
         services.AddLogging(builder =>
@@ -177,13 +177,13 @@ public partial class App : Application
             client.DefaultRequestHeaders.Add("User-Agent", "Welvedex-Launcher/1.0");
         });
 
-        services.AddHttpClient<Welvedex.Services.Download.IDownloadService, Welvedex.Services.Download.DownloadService>(client =>
+        services.AddHttpClient<IDownloadService, DownloadService>(client =>
         {
             client.Timeout = TimeSpan.FromMinutes(10);
             client.DefaultRequestHeaders.Add("User-Agent", "Welvedex-Launcher/1.0");
         });
 
-        services.AddHttpClient<Core.Services.Update.IUpdateService, Welvedex.Services.Update.UpdateService>(client =>
+        services.AddHttpClient<IUpdateService, UpdateService>(client =>
         {
             client.Timeout = TimeSpan.FromMinutes(5);
             client.DefaultRequestHeaders.Add("User-Agent", "Welvedex-Launcher/1.0");
@@ -220,7 +220,7 @@ public partial class App : Application
     {
         try
         {
-            var discordOptions = Configuration.GetSection("Discord").Get<DiscordOptions>();
+            var discordOptions = Configuration.GetSection(DiscordOptions.SectionName).Get<DiscordOptions>();
             // An empty, whitespace-only or placeholder ClientId counts as not configured and skips
             // Discord silently.
             if (discordOptions?.ClientId == null || string.IsNullOrWhiteSpace(discordOptions.ClientId) || 

@@ -2074,7 +2074,7 @@ public class MainViewModel : ViewModelBase
     {
         try
         {
-            var options = App.Configuration.GetSection("Discord").Get<DiscordOptions>();
+            var options = App.Configuration.GetSection(DiscordOptions.SectionName).Get<DiscordOptions>();
             
             // A missing, blank or placeholder client id leaves Discord RPC in its current state.
             if (options?.ClientId != null && !string.IsNullOrWhiteSpace(options.ClientId) && options.ClientId != "YOUR_DISCORD_CLIENT_ID")
