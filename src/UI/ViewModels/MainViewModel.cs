@@ -920,7 +920,7 @@ public class MainViewModel : ViewModelBase
             if (success)
             {
                 _logger.LogInformation("Mise à jour appliquée pour {ChapterId}", chapter.Id);
-                _discordRpc.UpdateStatus($"Mise à jour appliquée", chapter.Name);
+                _discordRpc.UpdateStatus("Mise à jour appliquée", chapter.Name);
                 await VerifyInstalledChapterAsync(chapter);
             }
             else
@@ -1581,8 +1581,8 @@ public class MainViewModel : ViewModelBase
                     OriginalThumbnailUrl = OriginalArtwork($"ch{chapterInfo.Id.Replace("chapter", "")}.png"),
                     LocalizedThumbnailUrl = FrenchArtwork($"ch{chapterInfo.Id.Replace("chapter", "")}_fr.png"),
 
-                    BackgroundCardUrl = CardBackground(int.TryParse(chapterInfo.Id.Replace("chapter", ""), out var bgId) ? bgId : 0),
-                    CharacterOverlayUrl = CardOverlay(int.TryParse(chapterInfo.Id.Replace("chapter", ""), out var charId) ? charId : 0)
+                    BackgroundCardUrl = CardBackground(parsedId),
+                    CharacterOverlayUrl = CardOverlay(parsedId)
                 };
 
                 var detailManifest = await _downloadService.GetChapterDetailManifestAsync(chapterInfo);
@@ -2171,10 +2171,10 @@ public class MainViewModel : ViewModelBase
         try
         {
             var appPath = AppDomain.CurrentDomain.BaseDirectory;
-            var soundDirectory = System.IO.Path.Combine(appPath, "Assets", "Audios", "Sounds");
-            var soundPath = System.IO.Path.Combine(soundDirectory, soundFileName);
+            var soundDirectory = Path.Combine(appPath, "Assets", "Audios", "Sounds");
+            var soundPath = Path.Combine(soundDirectory, soundFileName);
 
-            if (System.IO.File.Exists(soundPath))
+            if (File.Exists(soundPath))
             {
                 // Settings are reloaded for each sound so the current master volume is used. The
                 // 0..100 volume becomes the 0..1 MediaPlayer scale, for example 25 becomes 0.25.
