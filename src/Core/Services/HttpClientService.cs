@@ -62,7 +62,7 @@ public class HttpClientService : IHttpClientService
                     {
                         BytesDownloaded = totalRead,
                         TotalBytes = totalBytes,
-                        PercentComplete = totalBytes > 0 ? (int)(totalRead * 100 / totalBytes) : 0,
+                        PercentComplete = totalBytes > 0 ? totalRead * 100 / totalBytes : 0,
                         CurrentFileBeingProcessed = Path.GetFileName(url)
                     });
                 }

@@ -692,17 +692,17 @@ namespace Welvedex.Core.Services.Installation
                 }
 
                 // Re-verify
-                var verification2 = await _fileVerification.VerifyDirectoryAsync(installRoot, expectedHashes, cancellationToken);
-                var invalid2 = verification2.Where(kv => !kv.Value).Select(kv => kv.Key).ToList();
+                var reverification = await _fileVerification.VerifyDirectoryAsync(installRoot, expectedHashes, cancellationToken);
+                var stillInvalid = reverification.Where(kv => !kv.Value).Select(kv => kv.Key).ToList();
 
-                if (invalid2.Count == 0)
+                if (stillInvalid.Count == 0)
                 {
                     chapter.IsCorrupted = false;
                     _logger.LogInformation("Réparation partielle réussie pour {ChapterId}", chapter.Id);
                     return true;
                 }
 
-                _logger.LogWarning("Réparation incomplète, {Count} fichiers restent invalides", invalid2.Count);
+                _logger.LogWarning("Réparation incomplète, {Count} fichiers restent invalides", stillInvalid.Count);
                 return false;
             }
             catch (Exception ex)
